@@ -204,7 +204,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
 
                         var sdkStepRetrieve = new QueryExpression();
                         sdkStepRetrieve.EntityName = "sdkmessageprocessingstep";
-                        sdkStepRetrieve.ColumnSet = new ColumnSet(new string[] { "sdkmessageprocessingstepid", "name", "sdkmessagefilterid", "eventhandler" });
+                        sdkStepRetrieve.ColumnSet = new ColumnSet(new string[] { "sdkmessageprocessingstepid", "name", "sdkmessagefilterid", "sdkmessageid" });
                         sdkStepRetrieve.Criteria.AddCondition("plugintypeid", ConditionOperator.Equal, new object[] { plugin.Id });
 
                         EntityCollection sdkStepResults = svc.RetrieveMultiple(sdkStepRetrieve);
@@ -220,7 +220,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                     // excluded steps can be filtered. Each costs one extra
                                     // retrieve per step.
                                     var entityName = svc.Retrieve("sdkmessagefilter", item.GetAttributeValue<EntityReference>("sdkmessagefilterid").Id, new ColumnSet(new string[] { "primaryobjecttypecode" })).GetAttributeValue<string>("primaryobjecttypecode");
-                                    var messageName = svc.Retrieve("sdkmessage", item.GetAttributeValue<EntityReference>("eventhandler").Id, new ColumnSet(new string[] { "name" })).GetAttributeValue<string>("name");
+                                    var messageName = svc.Retrieve("sdkmessage", item.GetAttributeValue<EntityReference>("sdkmessageid").Id, new ColumnSet(new string[] { "name" })).GetAttributeValue<string>("name");
                                     //Ignore step exceptions
                                     bool isDefault = false;
                                     if (plugin.ExcludedSteps != null)
@@ -251,7 +251,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                         diagnosticStep.Name = item.GetAttributeValue<string>("name");
                                         // Repeats the two lookups above, giving the same values.
                                         diagnosticStep.EntityLogicalName = svc.Retrieve("sdkmessagefilter", item.GetAttributeValue<EntityReference>("sdkmessagefilterid").Id, new ColumnSet(new string[] { "primaryobjecttypecode" })).GetAttributeValue<string>("primaryobjecttypecode");
-                                        diagnosticStep.MessageName = svc.Retrieve("sdkmessage", item.GetAttributeValue<EntityReference>("eventhandler").Id, new ColumnSet(new string[] { "name" })).GetAttributeValue<string>("name");
+                                        diagnosticStep.MessageName = svc.Retrieve("sdkmessage", item.GetAttributeValue<EntityReference>("sdkmessageid").Id, new ColumnSet(new string[] { "name" })).GetAttributeValue<string>("name");
                                         // Listing always starts from the assembly's default mode.
                                         diagnosticStep.IsDiagnosticMode = (assembly.IsDiagnosticMode) ? true : false;
                                         steps.Add(diagnosticStep);
@@ -492,7 +492,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
 
                         var sdkStepRetrieve = new QueryExpression();
                         sdkStepRetrieve.EntityName = "sdkmessageprocessingstep";
-                        sdkStepRetrieve.ColumnSet = new ColumnSet(new string[] { "sdkmessageprocessingstepid", "name", "sdkmessagefilterid", "eventhandler" });
+                        sdkStepRetrieve.ColumnSet = new ColumnSet(new string[] { "sdkmessageprocessingstepid", "name", "sdkmessagefilterid", "sdkmessageid" });
                         sdkStepRetrieve.Criteria.AddCondition("plugintypeid", ConditionOperator.Equal, new object[] { plugin.Id });
 
                         EntityCollection sdkStepResults = svc.RetrieveMultiple(sdkStepRetrieve);
@@ -505,7 +505,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                 foreach (var item in sdkStepResults.Entities)
                                 {
                                     var entityName = svc.Retrieve("sdkmessagefilter", item.GetAttributeValue<EntityReference>("sdkmessagefilterid").Id, new ColumnSet(new string[] { "primaryobjecttypecode" })).GetAttributeValue<string>("primaryobjecttypecode");
-                                    var messageName = svc.Retrieve("sdkmessage", item.GetAttributeValue<EntityReference>("eventhandler").Id, new ColumnSet(new string[] { "name" })).GetAttributeValue<string>("name");
+                                    var messageName = svc.Retrieve("sdkmessage", item.GetAttributeValue<EntityReference>("sdkmessageid").Id, new ColumnSet(new string[] { "name" })).GetAttributeValue<string>("name");
                                     //Ignore step exceptions
                                     bool isDefault = false;
                                     if (plugin.ExcludedSteps != null)

@@ -18,6 +18,14 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Extensions
     [DataContract]
     public class HashTagExtension : POExtension
     {
+        #region op codes
+        // The JSON request follows the op code directly, e.g. "RetrieveHashTag|{...}".
+        public const string RetrieveEntityTagsOp = "RetrieveEntityTags|";
+        public const string CreateEntityTagOp = "CreateEntityTag|";
+        public const string DeleteEntityTagOp = "DeleteEntityTag|";
+        public const string RetrieveHashTagOp = "RetrieveHashTag|";
+        #endregion
+
         #region fields
         /// <summary>
         /// Set to true only as the last step of an operation, so any error or early return leaves
