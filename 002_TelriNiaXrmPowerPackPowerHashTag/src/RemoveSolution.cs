@@ -47,8 +47,9 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Plugins
 
                 qe.ColumnSet.AddColumns("pht_solutionid", "pht_name");
 
-                // The query has no filter, so any single pht_solution row is enough to block the
-                // removal; fetching one row is all that is needed.
+                // The record being deleted is left out, so any other pht_solution row is enough to
+                // block the removal; fetching one row is all that is needed.
+                qe.Criteria.AddCondition("pht_solutionid", ConditionOperator.NotEqual, entity.Id);
                 qe.TopCount = 1;
 
                 var rslts = service.RetrieveMultiple(qe);

@@ -131,11 +131,11 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                                             ProcessConfigurationRecord(step, configFromExtension, svc, tracer);
                                                             var diagMode = (isDiagnosticMode) ? "true" : "false";
                                                             // The tag written when the impersonating user has no
-                                                            // domain name yet, e.g. <PowerPack id="true"> for a
+                                                            // domain name yet, e.g. <PowerPack id="true" /> for a
                                                             // step switched on. When a domain name already
                                                             // exists, ProcessStep edits that XML instead and
                                                             // this value is replaced.
-                                                            var stepIDValue = "<PowerPack id=\"" + diagMode + "\">";
+                                                            var stepIDValue = "<PowerPack id=\"" + diagMode + "\" />";
                                                             ProcessStep(ref diagStep, isDiagnosticMode, stepIDValue, svc, tracer);
                                                         }
                                                     }

@@ -28,9 +28,8 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Models
         /// <exception cref="ArgumentException"></exception>
         public static HashTag TagEntity(HashTag hashTag, Guid entityId, string entityLogicalName, IOrganizationService service)
         {
-            // Only the name is required here, even when Id is set, so a caller holding just an id
-            // is rejected.
-            if ((hashTag == null || string.IsNullOrWhiteSpace(hashTag.Name)))
+            // A tag is given by its id or by its name.
+            if (hashTag == null || (!hashTag.Id.HasValue && string.IsNullOrWhiteSpace(hashTag.Name)))
             {
                 throw new ArgumentException("hashtag", "One of the parameters needs to be specified. Make sure HashTagId is specified or HashTagName is specified");
             }
@@ -110,9 +109,9 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Models
             }
 
 
-            // addOperator false drops the record-id condition, so every link of this tag is
-            // returned whatever record it points to, and all of them are deleted below.
-            var list = GetEntityTags(entityId, hashTagId.Value, false, service);
+            // addOperator true keeps the record-id condition, so only this record's link to the
+            // tag is returned and deleted below.
+            var list = GetEntityTags(entityId, hashTagId.Value, true, service);
             foreach (var rel in list)
             {
                 service.Delete("powerpack_entityhashtag", rel.Id);
@@ -332,9 +331,9 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Models
             {
                 AllProperties = false,
             };
-            // Only LogicalName and ObjectTypeCode are requested; other properties of the returned
-            // metadata stay unset.
-            entityProperties.PropertyNames.AddRange(new string[] { "LogicalName", "ObjectTypeCode" });
+            // Only these properties are requested, IsConnectionsEnabled and PrimaryIdAttribute for
+            // HashTagExtension.TagsRetrieve; other properties of the returned metadata stay unset.
+            entityProperties.PropertyNames.AddRange(new string[] { "LogicalName", "ObjectTypeCode", "IsConnectionsEnabled", "PrimaryIdAttribute" });
 
             EntityQueryExpression entityQueryExpression = new EntityQueryExpression()
             {
