@@ -17,11 +17,18 @@ namespace TelriNia.Xrm.PowerPack.Registration
     public class UserCount
     {
         #region V2
-        private static readonly RsaKeyParameters privateKey =
+        /// <summary>
+        /// Holds the key apart from UserCount, so it is built when GetEncryptedCount first uses it
+        /// and GetCount does not depend on it (Mono runs a class's initializer on its first call).
+        /// </summary>
+        private static class Key
+        {
+            internal static readonly RsaKeyParameters privateKey =
                 new RsaKeyParameters(
                 false,//for public key
                     new BigInteger(1, Convert.FromBase64String("rmlzAERzLYSFS7SVYqXl+xV27YGkB91fTqp/g012Yg1AkJHu7Gp/f+DSNbHhKeZujlL9dVyLU+jVdqchK3BaezgoNh8coSYOagXgTsS0bMj6iuoiETyjhmUGbqxhJN9FmmZC8kI8XBG016wAQ+Ka1DKQGp/5H2lyOPa8Dj/PX+E="))
                 , new BigInteger(1, Convert.FromBase64String("<RSA_EXPONENT_BASE64>")));
+        }
         #endregion
 
         public static string GetEncryptedCount(OrgFeatureInfo ofinfo, IOrganizationService svcAdmin)
@@ -38,7 +45,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
             // therefore becomes 300 bytes.
             byte[] dataToEncrypt = byteConverter.GetBytes(tbsea);
             Pkcs1Encoding cipher = new Pkcs1Encoding(new RsaEngine());
-            cipher.Init(true, privateKey);
+            cipher.Init(true, Key.privateKey);
 
             // Under PKCS#1 padding, each input block holds fewer bytes than the key size, so long
             // payloads are split. For example, with an input size of 117, 300 bytes become chunks
