@@ -44,9 +44,9 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Models
                 throw new ArgumentException("entityLogicalName", "Invalid arguments specified. Entity name must be specified");
             }
 
-            // The name reads the wrong way round: it stays true when the tag already existed or
-            // had an Id, and becomes false only after a new tag is created here.
-            var createdTag = true;
+            // Stays true when the tag already existed or had an Id, and becomes false only after a
+            // new tag is created here.
+            var tagExisted = true;
 
             if (!hashTag.Id.HasValue)
             {
@@ -56,7 +56,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Models
                     hashTag.Id = Create(hashTag.Name, hashTag.Color, service);
                     // A tag created in this call cannot be linked yet, so the duplicate-link
                     // lookup below is skipped for it.
-                    createdTag = false;
+                    tagExisted = false;
                 }
                 else
                 {
@@ -66,25 +66,25 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Models
                 }
             }
 
-            // True means "no link yet, create one", despite the name.
-            bool existingAssociation = true;
+            // True means "no link yet, create one".
+            bool createAssociation = true;
 
-            if (createdTag)
+            if (tagExisted)
             {
                 // With addOperator true the lookup also filters on the record id, so Count == 0
                 // means this record has no link to this tag.
-                existingAssociation = GetEntityTags(entityId, hashTag.Id.Value, true, service).Count == 0;
+                createAssociation = GetEntityTags(entityId, hashTag.Id.Value, true, service).Count == 0;
             }
 
-            if (existingAssociation)
+            if (createAssociation)
             {
                 // The link row keeps the record in powerpack_propertyname and the tag in
                 // powerpack_powerhashtag; GetEntityTags and RetrieveEntityTags read these same two
                 // columns.
-                var _association = new Entity("powerpack_entityhashtag");
-                _association["powerpack_propertyname"] = new EntityReference(entityLogicalName, entityId);
-                _association["powerpack_powerhashtag"] = new EntityReference("powerpack_powerhashtag", hashTag.Id.Value);
-                var associationId = service.Create(_association);
+                var association = new Entity("powerpack_entityhashtag");
+                association["powerpack_propertyname"] = new EntityReference(entityLogicalName, entityId);
+                association["powerpack_powerhashtag"] = new EntityReference("powerpack_powerhashtag", hashTag.Id.Value);
+                service.Create(association);
             }
 
             return hashTag;
@@ -321,7 +321,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Models
         /// <param name="adminService">Cached CRM_Service</param>
         public static EntityMetadata RetrieveEntityMetadata(string entityLogicalName, IOrganizationService adminService)
         {
-            EntityMetadata RetrievedEntityMetadata = null;
+            EntityMetadata retrievedEntityMetadata = null;
 
             MetadataFilterExpression entityFilter = new MetadataFilterExpression(LogicalOperator.And);
             // Matching on LogicalName yields at most one entity, so FirstOrDefault below takes
@@ -352,9 +352,9 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Models
 
             if (retrieveMetadataChangesResponse != null && retrieveMetadataChangesResponse.EntityMetadata != null)
             {
-                RetrievedEntityMetadata = retrieveMetadataChangesResponse.EntityMetadata.FirstOrDefault();
+                retrievedEntityMetadata = retrieveMetadataChangesResponse.EntityMetadata.FirstOrDefault();
             }
-            return RetrievedEntityMetadata;
+            return retrievedEntityMetadata;
 
         }
 
