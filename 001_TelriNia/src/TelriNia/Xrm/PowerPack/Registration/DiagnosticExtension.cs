@@ -222,7 +222,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                     var entityName = svc.Retrieve("sdkmessagefilter", item.GetAttributeValue<EntityReference>("sdkmessagefilterid").Id, new ColumnSet(new string[] { "primaryobjecttypecode" })).GetAttributeValue<string>("primaryobjecttypecode");
                                     var messageName = svc.Retrieve("sdkmessage", item.GetAttributeValue<EntityReference>("sdkmessageid").Id, new ColumnSet(new string[] { "name" })).GetAttributeValue<string>("name");
                                     //Ignore step exceptions
-                                    bool isDefault = false;
+                                    bool isExcluded = false;
                                     if (plugin.ExcludedSteps != null)
                                     {
                                         if (plugin.ExcludedSteps?.Any() == true)
@@ -235,7 +235,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                                 {
                                                     if (messageName == exStep.MessageName)
                                                     {
-                                                        isDefault = true;
+                                                        isExcluded = true;
                                                         break;
                                                     }
 
@@ -244,7 +244,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                         }
                                     }
 
-                                    if (!isDefault)
+                                    if (!isExcluded)
                                     {
                                         var diagnosticStep = new Step();
                                         diagnosticStep.Id = item.Id;
@@ -253,7 +253,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                         diagnosticStep.EntityLogicalName = svc.Retrieve("sdkmessagefilter", item.GetAttributeValue<EntityReference>("sdkmessagefilterid").Id, new ColumnSet(new string[] { "primaryobjecttypecode" })).GetAttributeValue<string>("primaryobjecttypecode");
                                         diagnosticStep.MessageName = svc.Retrieve("sdkmessage", item.GetAttributeValue<EntityReference>("sdkmessageid").Id, new ColumnSet(new string[] { "name" })).GetAttributeValue<string>("name");
                                         // Listing always starts from the assembly's default mode.
-                                        diagnosticStep.IsDiagnosticMode = (assembly.IsDiagnosticMode) ? true : false;
+                                        diagnosticStep.IsDiagnosticMode = assembly.IsDiagnosticMode;
                                         steps.Add(diagnosticStep);
                                     }
 #pragma warning restore 0162
@@ -286,16 +286,14 @@ namespace TelriNia.Xrm.PowerPack.Registration
         {
             try
             {
-                string currentStepConfiguration = String.Empty;
-                currentStepConfiguration = Serialize(step);
+                var currentStepConfiguration = Serialize(step);
                 tracer.Trace("Config Serialized === " + currentStepConfiguration);
 
                 // The step is serialized once as received and once with IsDiagnosticMode inverted,
                 // so one stored record can be matched whichever mode it was saved under.
                 var flippedStep = step;
                 flippedStep.IsDiagnosticMode = !flippedStep.IsDiagnosticMode;
-                var possibleStepConfiguration = string.Empty;
-                possibleStepConfiguration = Serialize(flippedStep);
+                var possibleStepConfiguration = Serialize(flippedStep);
                 tracer.Trace("Flip Serialized === " + possibleStepConfiguration);
 
 
@@ -317,7 +315,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                     var entity = new Entity(configEntity.Table);
                     entity[configEntity.NameField] = "DiagnosticConfiguration";
                     entity[configEntity.ValueField] = currentStepConfiguration;
-                    var id = svc.Create(entity);
+                    svc.Create(entity);
                 }
             }
             catch (Exception ex)
@@ -372,8 +370,8 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                     // If the first node has no id attribute, one is added so that
                                     // the mode can be read back from the user record.
                                     var newXMLAttribute = doc.CreateAttribute("id");
-                                    newXMLAttribute.Value = (isDiagnosticMode) ? "true" : "false"; ;
-                                    var asd = doc.DocumentElement.ParentNode.FirstChild.Attributes.Append(newXMLAttribute);
+                                    newXMLAttribute.Value = (isDiagnosticMode) ? "true" : "false";
+                                    doc.DocumentElement.ParentNode.FirstChild.Attributes.Append(newXMLAttribute);
 
                                 }
                             }
@@ -426,15 +424,13 @@ namespace TelriNia.Xrm.PowerPack.Registration
 
             parentFilter.AddFilter(childFilter1);
 
-            var childFilter2 = query.Criteria;
             var subChildFilter = new FilterExpression();
             subChildFilter.FilterOperator = LogicalOperator.Or;
             subChildFilter.Conditions.Add(new ConditionExpression(valueField, ConditionOperator.Equal, actualStepValue));
             subChildFilter.Conditions.Add(new ConditionExpression(valueField, ConditionOperator.Equal, possibleStepValue));
-            childFilter2.AddFilter(subChildFilter);
+            parentFilter.AddFilter(subChildFilter);
 
-            EntityCollection entCollection = svc.RetrieveMultiple(query);
-            return entCollection;
+            return svc.RetrieveMultiple(query);
         }
 
         /// <summary>
@@ -507,7 +503,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                     var entityName = svc.Retrieve("sdkmessagefilter", item.GetAttributeValue<EntityReference>("sdkmessagefilterid").Id, new ColumnSet(new string[] { "primaryobjecttypecode" })).GetAttributeValue<string>("primaryobjecttypecode");
                                     var messageName = svc.Retrieve("sdkmessage", item.GetAttributeValue<EntityReference>("sdkmessageid").Id, new ColumnSet(new string[] { "name" })).GetAttributeValue<string>("name");
                                     //Ignore step exceptions
-                                    bool isDefault = false;
+                                    bool isExcluded = false;
                                     if (plugin.ExcludedSteps != null)
                                     {
                                         if (plugin.ExcludedSteps?.Any() == true)
@@ -518,7 +514,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                                 {
                                                     if (messageName == exStep.MessageName)
                                                     {
-                                                        isDefault = true;
+                                                        isExcluded = true;
                                                         break;
                                                     }
 
@@ -527,7 +523,7 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                         }
                                     }
 
-                                    if (!isDefault)
+                                    if (!isExcluded)
                                     {
                                         var diagnosticStep = new Step();
                                         diagnosticStep.Id = item.Id;
@@ -538,13 +534,13 @@ namespace TelriNia.Xrm.PowerPack.Registration
                                         var foundIsDiagnosticMode = false;
                                         if (configFromCRM.Count > 0)
                                         {
-                                            foreach (var aps in configFromCRM)
+                                            foreach (var storedStep in configFromCRM)
                                             {
-                                                if (aps.Id == diagnosticStep.Id)
+                                                if (storedStep.Id == diagnosticStep.Id)
                                                 {
-                                                    tracer.Trace(string.Format("Configuration for step found {0} Is Diagnostic Mode: {1}", diagnosticStep.Name, aps.IsDiagnosticMode));
+                                                    tracer.Trace(string.Format("Configuration for step found {0} Is Diagnostic Mode: {1}", diagnosticStep.Name, storedStep.IsDiagnosticMode));
                                                     foundConfig = true;
-                                                    foundIsDiagnosticMode = aps.IsDiagnosticMode;
+                                                    foundIsDiagnosticMode = storedStep.IsDiagnosticMode;
                                                     break;
                                                 }
                                             }
@@ -576,14 +572,14 @@ namespace TelriNia.Xrm.PowerPack.Registration
             }
         }
 
-        protected string Serialize(object T)
+        protected string Serialize(object obj)
         {
-            var stream1 = new MemoryStream();
-            var ser = new DataContractJsonSerializer(T.GetType());
-            ser.WriteObject(stream1, T);
+            var stream = new MemoryStream();
+            var ser = new DataContractJsonSerializer(obj.GetType());
+            ser.WriteObject(stream, obj);
             // The stream must be rewound after writing, or ReadToEnd returns an empty string.
-            stream1.Position = 0;
-            var sr = new StreamReader(stream1);
+            stream.Position = 0;
+            var sr = new StreamReader(stream);
             return sr.ReadToEnd();
         }
 
