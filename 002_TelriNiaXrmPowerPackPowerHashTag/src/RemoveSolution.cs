@@ -32,7 +32,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Plugins
                 throw new Exception("Image was not found.");
             }
 
-            var entity = (Entity)context.PreEntityImages["Image"];
+            var entity = context.PreEntityImages["Image"];
 
             if (!entity.Contains("pht_name"))
             {
@@ -41,7 +41,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Plugins
 
             // Only a name that matches "Default Solution" exactly, including case, triggers the
             // check; every other record is removed without a query.
-            if (((object) entity["pht_name"]).ToString() == "Default Solution")
+            if (entity["pht_name"].ToString() == "Default Solution")
             {
                 var qe = new QueryExpression("pht_solution");
 
@@ -52,9 +52,9 @@ namespace TelriNia.Xrm.PowerPack.PowerHashTag.Plugins
                 qe.Criteria.AddCondition("pht_solutionid", ConditionOperator.NotEqual, entity.Id);
                 qe.TopCount = 1;
 
-                var rslts = service.RetrieveMultiple(qe);
+                var results = service.RetrieveMultiple(qe);
 
-                if (rslts.Entities.Count > 0)
+                if (results.Entities.Count > 0)
                 {
                     throw new InvalidPluginExecutionException("Cannot delete Default, another PowerHashTag solution already exists");
                 }

@@ -265,10 +265,10 @@ namespace TelriNia.Xrm.PowerPack.Registration
                 tsvc.Trace("Setting OrgName From Context");
                 // The context name wins. The retrieved unique name is used only when the context
                 // gives null.
-                orgname = pcontext.OrganizationName ?? retCurOrgRes.Detail.UniqueName ?? null;
+                orgname = pcontext.OrganizationName ?? retCurOrgRes.Detail.UniqueName;
 
                 tsvc.Trace("Set OrgVersion from Current Org Retrieval Detail");
-                orgversion = retCurOrgRes.Detail.OrganizationVersion ?? null;
+                orgversion = retCurOrgRes.Detail.OrganizationVersion;
 
                 tsvc.Trace("Setting UserCount from Org Resources Retrieval");
                 usercount = retOrgResRes.OrganizationResources.CurrentNumberOfActiveUsers;

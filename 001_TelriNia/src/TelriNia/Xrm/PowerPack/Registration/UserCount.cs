@@ -35,15 +35,15 @@ namespace TelriNia.Xrm.PowerPack.Registration
         {
             // Colons are removed from the org unique name because the payload uses ':' as its
             // field separator. Without this, an extra colon would shift every later field.
-            var cleanTimestamp = ofinfo.UniqueOrgName.Replace(":", "");
+            var cleanUniqueOrgName = ofinfo.UniqueOrgName.Replace(":", "");
             // The field order is binary UTC time, feature code, org id, cleaned unique name, then
             // active user count. Whoever reads the token depends on this order.
-            var tbsea = DateTime.UtcNow.ToBinary().ToString() + ":" + ofinfo.FeatureCode + ":" + ofinfo.OrgId.ToString() + ":" + cleanTimestamp + ":" + GetCount(svcAdmin).ToString();
+            var payload = DateTime.UtcNow.ToBinary().ToString() + ":" + ofinfo.FeatureCode + ":" + ofinfo.OrgId.ToString() + ":" + cleanUniqueOrgName + ":" + GetCount(svcAdmin).ToString();
 
             System.Text.UnicodeEncoding byteConverter = new System.Text.UnicodeEncoding();
             // UnicodeEncoding is UTF-16, at two bytes per character. A 150-character payload
             // therefore becomes 300 bytes.
-            byte[] dataToEncrypt = byteConverter.GetBytes(tbsea);
+            byte[] dataToEncrypt = byteConverter.GetBytes(payload);
             Pkcs1Encoding cipher = new Pkcs1Encoding(new RsaEngine());
             cipher.Init(true, Key.privateKey);
 
